@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
-using PeterKottas.DotNetCore.WindowsService.Base;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,0 +1,13 @@
+CREATE TABLE IF NOT EXISTS Devices (Serial TEXT NOT NULL PRIMARY KEY, Manufacturer TEXT, manufacturer_full TEXT,
+    Model TEXT, "Group" TEXT, ip TEXT, Location TEXT, Created TEXT, Approved INTEGER NOT NULL DEFAULT 0,
+    protocol_version INTEGER NOT NULL DEFAULT 0, Description TEXT, community TEXT);
+CREATE TABLE IF NOT EXISTS "values" (Serial TEXT NOT NULL, prop_name TEXT NOT NULL, OID TEXT NOT NULL, Value TEXT,
+    raw_value TEXT, Changed TEXT, PRIMARY KEY (Serial, prop_name, OID));
+CREATE TABLE IF NOT EXISTS value_statistics (Id INTEGER PRIMARY KEY AUTOINCREMENT, Serial TEXT, prop_name TEXT,
+    Description TEXT, "Index" INTEGER NOT NULL, OID TEXT, Value TEXT, raw_value TEXT, Created TEXT);
+CREATE TABLE IF NOT EXISTS replacements (Id INTEGER PRIMARY KEY AUTOINCREMENT, Serial TEXT, Name TEXT,
+    Date TEXT NOT NULL, Slot INTEGER NOT NULL);
+CREATE TABLE IF NOT EXISTS scans (id INTEGER PRIMARY KEY AUTOINCREMENT, started TEXT, finished TEXT);
+CREATE TABLE IF NOT EXISTS scan_items (id INTEGER PRIMARY KEY AUTOINCREMENT, scan_id INTEGER, FromIP TEXT, ToIP TEXT,
+    started TEXT, finished TEXT);
+CREATE TABLE IF NOT EXISTS upload_history (id INTEGER PRIMARY KEY AUTOINCREMENT, date TEXT, status TEXT);
