@@ -55,8 +55,8 @@ namespace SNMPAgent.Configuration
         /// </summary>
         public static readonly LogUnits s = new LogUnits(1, new []{"s", "seconds"});
         public static readonly LogUnits m = new LogUnits(60, new []{"m", "minutes"});
-        public static readonly LogUnits h = new LogUnits(2400, new []{"h", "hours"});
-        public static readonly LogUnits d = new LogUnits(57600, new []{"d", "days"});
+        public static readonly LogUnits h = new LogUnits(3600, new []{"h", "hours"});
+        public static readonly LogUnits d = new LogUnits(86400, new []{"d", "days"});
 
         public static IEnumerable<LogUnits> Values
         {
