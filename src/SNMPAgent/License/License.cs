@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using SNMPAgent.Auth;
 using SNMPAgent.DeviceControl;
 using System;
+using System.Globalization;
 
 
 namespace SNMPAgent.License
@@ -88,6 +89,54 @@ namespace SNMPAgent.License
         public static String GetSign(String data)
         {
             return HashMethods.SHA256Hash(HashMethods.SHA256Hash(data) + "SIGN_SALT_PLACEHOLDER" + HashMethods.SHA256Hash(data + HashMethods.SHA256Hash(data)));
+        }
+    }
+
+    /// <summary>
+    /// A licence key is "dd.MM.yyyy-sign", where sign is Sign.GetSign of this machine's temporary
+    /// key followed by the date; it holds until that date.
+    /// </summary>
+    static class License
+    {
+        public static string GetTempKey()
+        {
+            return HashMethods.SHA256Hash(Environment.MachineName);
+        }
+
+        private static bool IsValid(string key, out DateTime expiration)
+        {
+            expiration = DateTime.MinValue;
+            if (key == null || key.Length < 12 || key[10] != '-' ||
+                !DateTime.TryParseExact(key.Substring(0, 10), "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiration))
+                return false;
+            return expiration >= DateTime.Today && Sign.ValidateSign(GetTempKey() + key.Substring(0, 10), key.Substring(11));
+        }
+
+        public static bool SetKey(string key)
+        {
+            if (!IsValid(key, out _))
+                return false;
+            ServerConfig.ConfData.LicenseKey = key;
+            ServerConfig.WriteMainConf();
+            return true;
+        }
+
+        public static string GetLicenseKey(out DateTime expiration)
+        {
+            string key = ServerConfig.ConfData.LicenseKey ?? "";
+            IsValid(key, out expiration);
+            return key;
+        }
+
+        public static void ClearKey()
+        {
+            ServerConfig.ConfData.LicenseKey = "";
+            ServerConfig.WriteMainConf();
+        }
+
+        public static bool CheckLicense()
+        {
+            return IsValid(ServerConfig.ConfData.LicenseKey, out _);
         }
     }
 }
