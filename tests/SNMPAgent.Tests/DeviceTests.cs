@@ -118,9 +118,7 @@ namespace SNMPAgent.Tests
             Toners toners = new Toners(Printer("RULES", "127.0.0.9", "usual"));
             toners.Compare(Supplies(new[] { "1", "Black", "100", "50" }), Supplies(new[] { "1", "Black", "100", "40" }, new[] { "2", "", "100", "80" }));
             toners.Compare(Supplies(new[] { "1", "Black", "100", "-2" }, new[] { "2", "Cyan", "100", "10" }), Supplies(new[] { "1", "Black", "100", "50" }, new[] { "2", "Cyan", "100", "90" }));
-            JToken replacement = Assert.Single(Replacements("RULES"));
-            Assert.Equal("1", (string)replacement["name"]);
-            Assert.Equal(1, (int)replacement["slot"]);
+            Assert.Equal(new[] { "1 1", "Cyan 1" }, Replacements("RULES").Select(r => r["name"] + " " + r["slot"]).OrderBy(r => r));
         }
 
         [Fact]

@@ -164,10 +164,9 @@ namespace SNMPAgent.DeviceControl
                     oldLevel = 0;
                 }
 
-                // A negative level in either poll ends processing for every remaining row, not
-                // just this one.
+                // A negative level (unknown) in either poll skips this row only.
                 if (currentLevel < 0 || oldLevel < 0)
-                    return;
+                    continue;
 
                 // A rise in level counts as a replacement, for example 12 in the last poll and 95
                 // now; an equal or lower level records nothing.
