@@ -249,8 +249,9 @@ namespace SNMPAgent.Configuration
                 }
             }
         }
-        private static void WriteConfiguration()
+        private static bool WriteConfiguration()
         {
+            bool written = true;
             var path = AppDomain.CurrentDomain.BaseDirectory + @"/cfg";
 
             if (!Directory.Exists(path))
@@ -272,8 +273,10 @@ namespace SNMPAgent.Configuration
                 catch (Exception e)
                 {
                     Console.WriteLine("Не возможно записать файл конфигурации бренда - " + brand + ". " + e.Message);
+                    written = false;
                 }
             }
+            return written;
         }
         private static ConfigParam GetParam(List<ConfigParam> paramList, string name)
         {
@@ -391,8 +394,10 @@ namespace SNMPAgent.Configuration
                 }
             }
             // Persist first, then push the new group settings to running devices.
-            WriteConfiguration();
+            bool written = WriteConfiguration();
             DevicesModel.UpdateDeviceGroupParams();
+            if (!written)
+                throw new Exception("Не возможно записать файл конфигурации");
         }
     }
 #pragma warning restore CS1591
