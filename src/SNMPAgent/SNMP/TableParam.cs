@@ -36,10 +36,11 @@ namespace SNMPAgent.SNMP
             if (table == null || table.Rows.Count == 0)
                 return;
             ProcessTable(table);
+            List<string> watchCols = configParam.GetWatchableColumns();
             foreach (DataRow row in table.Rows)
             {
                 rowDescription = GetDescription(row);
-                foreach (string column in configParam.GetWatchableColumns())
+                foreach (string column in watchCols)
                     RunTableTrigger(row, column);
             }
             Value = PostProcess(table);
